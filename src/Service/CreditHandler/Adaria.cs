@@ -6,7 +6,6 @@ using NLog;
 using CreditHandler.Commands.Adaria;
 using DataModel;
 using Service.Configuration.Enums;
-using Service.CreditHandler.Helpers;
 using Service.Device;
 using Service.Device.Helpers;
 
@@ -113,7 +112,7 @@ namespace Service.CreditHandler
             // Every transaction is flagged offline before processing, including the card sale.
             transaction.Offline = true;
 
-            if (transaction.TransactionType == (TransactionType.SALE))
+            if (transaction.TransactionType == (TransactionType.Sale))
             {
                 // Only a positive grand total goes to the terminal; anything else is recorded
                 // locally as a successful zero sale.

@@ -55,7 +55,7 @@ namespace Service.CreditHandler
 
         public void GetCardDataType(CardData cardData)
         {
-            cardData.CardType = CardType.CREDIT; // always CREDIT
+            cardData.CardType = CardType.Credit; // always CREDIT
         }
 
         public bool IsBarcodePayment(string barcode) => false;

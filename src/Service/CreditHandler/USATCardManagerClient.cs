@@ -1,4 +1,3 @@
-using Common.Utilities;
 using NLog;
 using Service.Configuration;
 using Service.Configuration.Enums;

@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Service.CreditHandler.VeCash;
+using DeclinedResponseDto = Service.CreditHandler.VeCash.DeclinedResponseDto;
 
 namespace Service.CreditHandler {
     /// <summary>
@@ -189,7 +190,7 @@ namespace Service.CreditHandler {
 
             creditHandlerService.NewAttempt(transaction);
             switch (transaction.TransactionType) {
-                case TransactionType.CreditSale:
+                case TransactionType.Sale:
                     // Classifying each swipe sets isUSATCard and lets heartland or uSAT fill in
                     // the card data before the stored-value or credit decision is made.
                     transaction.CardSwipes.ForEach(x => GetCardDataType(x));
@@ -221,30 +222,30 @@ namespace Service.CreditHandler {
 
                     break;
 
-                case TransactionType.AccountDetails:
+                case TransactionType.Account:
                     if (IsVeCashCard(accountName) || isUSATCard) {
                         StoredValueVECardAccountDetails(transaction);
                     }
                     break;
 
-                case TransactionType.RegisterToken:
+                case TransactionType.Register:
                     // This flag is set on heartland before each delegated call so that heartland
                     // takes its stored-value code path.
                     heartland.isVECard = true;
                     heartland.RegisterToken(transaction);
                     break;
-                case TransactionType.UnregisterToken:
+                case TransactionType.Unregister:
                     heartland.isVECard = true;
                     heartland.UnregisterToken(transaction);
                     break;
-                case TransactionType.StoredValueReload:
+                case TransactionType.Load:
                     if (IsVeCashCard(accountName) || isUSATCard) {
                         StoredValueVeCardReLoad(transaction);
                     }
                     break;
                 // Reversal of stored-value payments is refused. Only credit card reversals are
                 // forwarded to heartland.
-                case TransactionType.CreditReversal:
+                case TransactionType.Reversal:
                     transaction.CardSwipes.ForEach(x => GetCardDataType(x));
                     if (transaction.IsStoredValue()) {
                         logger.Error($"OneCard - Transaction Type: {transaction.TransactionType.ToString()} - is not supported for OneCard");
@@ -423,16 +424,16 @@ namespace Service.CreditHandler {
                         // A dependent sale is built only when a credit card swipe is present.
                         // Without one, ReloadTransaction stays null, and a non-cash reload then
                         // neither sends nor fails.
-                        if (transaction.CardSwipes.Where(x => x.CardType == CardType.CreditCard).Any()) {
+                        if (transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).Any()) {
                             transaction.CardSwipes.ForEach(x => GetCardDataType(x));
 
                             // The dependent sale shares the parent's Id and offline flag. The
                             // parent's Sale is replaced with it so that the recorded sale shows
                             // the reload amount.
                             transaction.ReloadTransaction = new TransactionData() {
-                                CardSwipes = transaction.CardSwipes.Where(x => x.CardType == CardType.CreditCard).ToList(),
+                                CardSwipes = transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).ToList(),
                                 Status = CreditHandlerTransactionStatus.SUBMITTED,
-                                TransactionMethod = TransactionMethod.Sale,
+                                TransactionMethod = TransactionMethod.CreditSale,
                                 Sale = new Sale() {
                                     TransactionDate = DateTime.Now,
                                     PaymentTypeId = PaymentTypes.Loaded_Card,
@@ -446,7 +447,7 @@ namespace Service.CreditHandler {
                                         }
                                     }
                                 },
-                                TransactionType = TransactionType.CreditSale,
+                                TransactionType = TransactionType.Sale,
                                 ReloadAmount = transaction.ReloadAmount,
                                 Offline = transaction.Offline,
                                 Id = transaction.Id
@@ -476,7 +477,7 @@ namespace Service.CreditHandler {
                         transactionDate = transaction.TransactionDate.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
                     };
 
-                    if (transaction.TransactionMethod == TransactionMethod.Cash) {
+                    if (transaction.TransactionMethod == TransactionMethod.CashLoad) {
                         requestData.load_type = "cash";
                         sendTransaction = true;
                     }
@@ -1199,7 +1200,7 @@ namespace Service.CreditHandler {
 
 
                 if (t.Result.IsSuccessStatusCode) {
-                    if (transaction.TransactionType == TransactionType.AccountDetails) {
+                    if (transaction.TransactionType == TransactionType.Account) {
                         // The status is set but not saved here, so the caller must persist it.
                         transaction.StoredValueInfo.TermsDTO = new TermsDTO[0];
                         transaction.StoredValueInfo.StoredValueTransactionType = StoredValueTransactionType.REGISTER;
