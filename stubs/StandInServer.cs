@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 
 namespace Stubs
 {
@@ -28,6 +29,7 @@ namespace Stubs
         /// </summary>
         public string Address { get; private set; }
         public PorticoGateway Portico { get; } = new PorticoGateway();
+        public UsConnectServer UsConnect { get; } = new UsConnectServer();
 
         /// <summary>
         /// Starts the server on the URL's loopback port; port 0 takes a free one.
@@ -56,6 +58,8 @@ namespace Stubs
             var path = Regex.Replace(context.Request.Path.Value ?? "", "/{2,}", "/");
             if (path.StartsWith("/portico"))
                 return Portico.Handle(context);
+            if (path.StartsWith("/usconnect/"))
+                return UsConnect.Handle(context, path.Substring("/usconnect/".Length));
 
             context.Response.StatusCode = 404;
             return Task.CompletedTask;
@@ -65,6 +69,21 @@ namespace Stubs
         {
             await app.StopAsync();
             await app.DisposeAsync();
+        }
+    }
+
+    public static class Json
+    {
+        public static async Task<T> Read<T>(HttpRequest request)
+        {
+            return JsonConvert.DeserializeObject<T>(await new StreamReader(request.Body).ReadToEndAsync());
+        }
+
+        public static Task Reply(HttpResponse response, int status, object body)
+        {
+            response.StatusCode = status;
+            response.ContentType = "application/json";
+            return response.WriteAsync(JsonConvert.SerializeObject(body), Encoding.UTF8);
         }
     }
 

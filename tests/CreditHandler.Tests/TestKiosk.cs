@@ -40,6 +40,8 @@ namespace CreditHandler.Tests
             settings[SettingNames.CREDITHANDLER_HEARTLAND_URI] = server.Address + "/portico";
             settings[SettingNames.CREDITHANDLER_HEARTLAND_USERNAME] = server.Portico.UserName;
             settings[SettingNames.CREDITHANDLER_HEARTLAND_PASSWORD] = server.Portico.Password;
+            settings[SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTURI] = server.Address + "/usconnect/";
+            settings[SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTTOKEN] = server.UsConnect.Token;
         }
 
         public T Build<T>() where T : ICreditHandlerClient
