@@ -30,6 +30,7 @@ namespace Stubs
         public string Address { get; private set; }
         public PorticoGateway Portico { get; } = new PorticoGateway();
         public UsConnectServer UsConnect { get; } = new UsConnectServer();
+        public VeCashServer VeCash { get; } = new VeCashServer();
 
         /// <summary>
         /// Starts the server on the URL's loopback port; port 0 takes a free one.
@@ -60,6 +61,8 @@ namespace Stubs
                 return Portico.Handle(context);
             if (path.StartsWith("/usconnect/"))
                 return UsConnect.Handle(context, path.Substring("/usconnect/".Length));
+            if (path.StartsWith("/vecash/"))
+                return VeCash.Handle(context, path.Substring("/vecash/".Length));
 
             context.Response.StatusCode = 404;
             return Task.CompletedTask;

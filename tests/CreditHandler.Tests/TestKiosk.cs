@@ -42,6 +42,8 @@ namespace CreditHandler.Tests
             settings[SettingNames.CREDITHANDLER_HEARTLAND_PASSWORD] = server.Portico.Password;
             settings[SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTURI] = server.Address + "/usconnect/";
             settings[SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTTOKEN] = server.UsConnect.Token;
+            settings[SettingNames.CREDITHANDLER_CASHCARD_URI] = server.Address + "/vecash/";
+            settings[SettingNames.STOREDVALUECARD_WEBTOKEN] = server.VeCash.WebToken;
         }
 
         public T Build<T>() where T : ICreditHandlerClient
