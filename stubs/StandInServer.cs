@@ -31,6 +31,8 @@ namespace Stubs
         public PorticoGateway Portico { get; } = new PorticoGateway();
         public UsConnectServer UsConnect { get; } = new UsConnectServer();
         public VeCashServer VeCash { get; } = new VeCashServer();
+        public EPortConnectServer EPortConnect { get; } = new EPortConnectServer();
+        public CardManagementServer CardManagement { get; } = new CardManagementServer();
 
         /// <summary>
         /// Starts the server on the URL's loopback port; port 0 takes a free one.
@@ -63,6 +65,10 @@ namespace Stubs
                 return UsConnect.Handle(context, path.Substring("/usconnect/".Length));
             if (path.StartsWith("/vecash/"))
                 return VeCash.Handle(context, path.Substring("/vecash/".Length));
+            if (path.StartsWith("/eport"))
+                return EPortConnect.Handle(context);
+            if (path.StartsWith("/cardmanagement"))
+                return CardManagement.Handle(context);
 
             context.Response.StatusCode = 404;
             return Task.CompletedTask;

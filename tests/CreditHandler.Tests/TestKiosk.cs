@@ -44,6 +44,13 @@ namespace CreditHandler.Tests
             settings[SettingNames.CREDITHANDLER_HEARTLAND_USCONNECTTOKEN] = server.UsConnect.Token;
             settings[SettingNames.CREDITHANDLER_CASHCARD_URI] = server.Address + "/vecash/";
             settings[SettingNames.STOREDVALUECARD_WEBTOKEN] = server.VeCash.WebToken;
+            settings[SettingNames.CREDITHANDLER_USAT_URI] = server.Address + "/eport";
+            settings[SettingNames.CREDITHANDLER_USAT_USERNAME] = server.EPortConnect.UserName;
+            settings[SettingNames.CREDITHANDLER_USAT_PASSWORD] = server.EPortConnect.Password;
+            settings[SettingNames.CREDITHANDLER_USAT_SERIALNUMBER] = server.EPortConnect.SerialNumber;
+            settings[SettingNames.CREDITHANDLER_USAT_CARDREGISTRATIONWEBSITE] = "https://cards.example.test";
+            settings[SettingNames.CREDITHANDLER_USAT_CARDREGISTRATIONSENABLED] = "true";
+            settings[SettingNames.CREDITHANDLER_USAT_CARDREGISTRATIONURI] = server.Address + "/cardmanagement";
         }
 
         public T Build<T>() where T : ICreditHandlerClient
