@@ -43,8 +43,6 @@ namespace Stubs
             var uri = new Uri(url);
             var pem = Path.Combine(AppContext.BaseDirectory, "localhost.pem");
             var certificate = X509Certificate2.CreateFromPemFile(pem, Path.ChangeExtension(pem, ".key"));
-            // Kestrel on Linux needs the key in a form it can export.
-            certificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
