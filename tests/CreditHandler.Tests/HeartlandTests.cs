@@ -59,6 +59,9 @@ namespace CreditHandler.Tests
             var auth = TestKiosk.Sale(3M, TestKiosk.Visa);
             heartland.CreditAuth(auth);
             Assert.Equal(CreditHandlerTransactionStatus.OPENAUTH, auth.Status);
+            var declined = TestKiosk.Sale(600M, TestKiosk.Visa);
+            heartland.CreditAuth(declined);
+            Assert.Equal(CreditHandlerTransactionStatus.FAILURE, declined.Status);
 
             var unknown = new TransactionData() { TransactionId = "999999999", Status = CreditHandlerTransactionStatus.OPENAUTH };
             var settled = new TransactionData() { TransactionId = auth.TransactionId, Status = CreditHandlerTransactionStatus.SUCCESS };

@@ -65,12 +65,13 @@ namespace CreditHandler.Tests
         {
             var sale = TestKiosk.Sale(4.75M);
             sale.Sale.SaleItems[1].Quantity = 2;
+            sale.Sale.GrandTotal = 8.56M;
 
             Build(client).ProcessTransaction(sale);
 
-            Assert.Equal((475L + 325L, 3), terminal.Sales.Single());
+            Assert.Equal((856L, 3), terminal.Sales.Single());
             Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, sale.Status);
-            Assert.Equal($"SUCCESS {4.75M:c} CARD TYPE:VISA STAN:000001 CARD(LAST4):1111", sale.TransactionResult);
+            Assert.Equal($"SUCCESS {8.56M:c} CARD TYPE:VISA STAN:000001 CARD(LAST4):1111", sale.TransactionResult);
             Assert.Contains(sale, kiosk.Service.Sales);
             Assert.True(sale.Duration >= 0);
         }

@@ -26,8 +26,11 @@ namespace CreditHandler.Tests
         [InlineData(TestKiosk.BadCard, 4.75, CreditHandlerTransactionStatus.FAILURE)]
         [InlineData(TestKiosk.Visa, 900, CreditHandlerTransactionStatus.FAILURE)]
         [InlineData(TestKiosk.BadCard, 0, CreditHandlerTransactionStatus.SUCCESS)]
+        [InlineData(";6396000000000011=3012?", 10.05, CreditHandlerTransactionStatus.SUCCESS)]
+        [InlineData(";6396000000000011=3012?", 30, CreditHandlerTransactionStatus.FAILURE)]
         public void CardSale(string track2, decimal total, CreditHandlerTransactionStatus status)
         {
+            var prepaid = server.EPortConnect.AddPrepaidCard("6396000000000011", 2500, new Dictionary<string, string>());
             var sale = TestKiosk.Sale(total, track2);
 
             kiosk.Build<USAT>().ProcessTransaction(sale);
@@ -41,6 +44,9 @@ namespace CreditHandler.Tests
             }
             if (status == CreditHandlerTransactionStatus.SUCCESS && total > 0)
                 Assert.Matches(@"^\d{6}$", sale.AuthorizationCode);
+            if (status == CreditHandlerTransactionStatus.FAILURE)
+                Assert.NotEmpty(sale.Message);
+            Assert.Equal(track2.Contains("6396") && status == CreditHandlerTransactionStatus.SUCCESS ? 2500 - (long)(total * 100) : 2500, prepaid.Balance);
         }
 
         [Fact]
@@ -72,7 +78,7 @@ namespace CreditHandler.Tests
             var veCashKiosk = new TestKiosk(server, "VeCashCard");
             veCashKiosk.Configuration.Settings[SettingNames.CHECK_BALANCE_USAT] = checkBalance.ToString();
             var client = veCashKiosk.Build<VeCashCard>();
-            var swipe = new CardData() { Track2 = card + "=3012", Track2Masked = ";" + card.Substring(0, 6) + "******" + card.Substring(12) + "=3012?" };
+            var swipe = new CardData() { Track2 = ";" + card + "=3012", Track2Masked = ";" + card.Substring(0, 6) + "******" + card.Substring(12) + "=3012?" };
             var account = new TransactionData() { TransactionType = TransactionType.Account, CardSwipes = new List<CardData>() { swipe } };
 
             // The kiosk has the swipe classified before it submits the transaction.

@@ -34,6 +34,7 @@ namespace CreditHandler.Tests
         [InlineData("10000000000001", null, "10000000000001", CreditHandlerTransactionStatus.SUCCESS)]
         [InlineData(null, ";6277220000000001=3012?", "6277220000000001", CreditHandlerTransactionStatus.SUCCESS)]
         [InlineData("10000000000002", null, "unknown", CreditHandlerTransactionStatus.FAILURE)]
+        [InlineData("585710987654321098", null, "quadbb~585710987654321", CreditHandlerTransactionStatus.SUCCESS)]
         public void AccountDetails(string barcode, string track2, string account, CreditHandlerTransactionStatus status)
         {
             usConnect.AddAccount(12.50M, account);

@@ -161,7 +161,8 @@ namespace CreditHandler.Tests
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, "VE5001", TransactionMethod.Manual), (search.Status, search.Barcode, search.TransactionMethod));
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, Lookup("0000").Status);
             Assert.Equal("403", client.ResultMessage);
-            Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, Lookup("4321", true, "VE5003").Status);
+            var added = Lookup("4321", true, "VE5003");
+            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, "VE5003", holder.Accounts[1].Id), (added.Status, added.StoredValueInfo.Barcode, added.StoredValueInfo.AccountId));
             Assert.True(client.isNewCardAddedToAccount);
             Assert.Equal(new[] { "VE5001", "VE5003" }, holder.Accounts.Select(x => x.Token));
 
@@ -203,6 +204,7 @@ namespace CreditHandler.Tests
             var heartland = new TestKiosk(server, "Heartland").Build<Heartland>();
 
             Assert.True(heartland.IsBarcodePayment("VE7001"));
+            Assert.False(heartland.IsBarcodePayment("012345678905"));
             var account = Run(new TransactionData() { TransactionType = TransactionType.Account, Barcode = "VE7001" }, heartland);
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 10M), (account.Status, account.StoredValueInfo.Balance));
 

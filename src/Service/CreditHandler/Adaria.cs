@@ -157,9 +157,7 @@ namespace Service.CreditHandler
             var t_before = DateTime.Now;
             var total = transaction.GetSaleTotal();
 
-            // Sends the sale total, while the result text reports the grand total, so the two
-            // figures can differ.
-            SaleTransactionCommand saleTransactionCommand = new SaleTransactionCommand(total.Total, total.TotalItems);
+            SaleTransactionCommand saleTransactionCommand = new SaleTransactionCommand(transaction.GetGrandTotal(), total.TotalItems);
             this.castlesTerminal.SubmitCommand(saleTransactionCommand);
             byte[] response = saleTransactionCommand.GetResponse();
             var t_after = DateTime.Now;

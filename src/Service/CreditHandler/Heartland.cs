@@ -179,7 +179,7 @@ namespace Service.CreditHandler
                 {
                     Barcode = "quadbb~" + Barcode.Substring(0, 15);
                 }
-                HttpRequestMessage request = GetClientRequest(HttpMethod.Get, "migrate/account/" + transaction.GetStoredValueCardNumber());
+                HttpRequestMessage request = GetClientRequest(HttpMethod.Get, "migrate/account/" + Barcode);
 
                 var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
                 response.Wait();
@@ -960,7 +960,7 @@ namespace Service.CreditHandler
                     transaction.TransactionId2 = transaction.GenerateTimestamp().ToString();
                     PosResponse response = SendMessage(request, long.Parse(transaction.TransactionId2));
                     transaction.TransactionResult += response.ToXml();
-                    if (response.Ver10.Header.GatewayRspCode != 0)
+                    if (response.Ver10.Header.GatewayRspCode != 0 || ((AuthRspStatusType)response.Ver10.Transaction?.Item)?.RspCode != "00")
                     {
                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                         logger.Info($"Heartland CreditAuth: Transaction - Error: {transaction.Id} {response.Ver10.Header.GatewayRspCode}-{response.Ver10.Header.GatewayRspMsg}");
@@ -1513,10 +1513,10 @@ namespace Service.CreditHandler
                     if (transaction.IsStoredValue())
                     {
                         // The prefix list is matched against the stored value number here, not the
-                        // result of IsBarcodePayment. isVECard is cleared only on the other
-                        // branch, so the request builder still follows the last barcode check.
+                        // result of IsBarcodePayment.
                         if (veCardPrefix != null && veCardPrefix.Any(Barcode.StartsWith))
                         {
+                            isVECard = true;
                             StoredValueVECardPurchase(transaction);
                         }
                         else
@@ -1550,6 +1550,7 @@ namespace Service.CreditHandler
                 case TransactionType.Account:
                     if (veCardPrefix != null && veCardPrefix.Any(Barcode.StartsWith))
                     {
+                        isVECard = true;
                         StoredValueVECardAccountDetails(transaction);
                     }
                     else

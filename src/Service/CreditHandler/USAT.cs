@@ -68,7 +68,7 @@ namespace Service.CreditHandler
             try
             {
                 var startTime = DateTime.Now;
-                CardData card = transaction.CardSwipes.Where(x => x.CardType == CardType.Credit).FirstOrDefault();
+                CardData card = transaction.CardSwipes.FirstOrDefault();
                 long tranId = transaction.GetUSATTransactionID();
                 long amount = transaction.GetGrandTotal().ToIntegerCurrency();
 

@@ -611,9 +611,9 @@ namespace Service.CreditHandler {
                         var checkBalanceUSAT = configurationService.GetValue(SettingNames.CHECK_BALANCE_USAT, true);
                         if (checkBalanceUSAT) {
                             // The unregistered-card flow needs the card number without expiry.
-                            // This takes the Track2 text before "=", which assumes the first swipe
+                            // This takes the Track2 text between ";" and "=", which assumes the first swipe
                             // carries Track2.
-                            transaction.Barcode = transaction.CardSwipes[0].Track2.Split('=')[0];
+                            transaction.Barcode = transaction.CardSwipes[0].Track2.Split('=')[0].TrimStart(';');
                             transaction.Message = "IsUsatCardNotRegistered";
                             transaction.StoredValueInfo = new AccountInfo();
                             isConvertingBarcode = false;
@@ -626,7 +626,7 @@ namespace Service.CreditHandler {
                             // REGISTER tells the caller to start registration rather than report
                             // an error.
                             transaction.StoredValueInfo = new AccountInfo() { StoredValueTransactionType = StoredValueTransactionType.REGISTER };
-                            transaction.Barcode = transaction.CardSwipes[0].Track2.Split('=')[0];
+                            transaction.Barcode = transaction.CardSwipes[0].Track2.Split('=')[0].TrimStart(';');
                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                             creditHandlerService.SaveToDB(transaction);
 
@@ -973,12 +973,10 @@ namespace Service.CreditHandler {
                     transactionData.StoredValueInfo = new AccountInfo() {
                         AccountHolderId = account.Id.ToString(),
 
-                        Barcode = account.Accounts[0].Token,
+                        Barcode = transactionData.StoredValueInfo.Barcode,
                         Balance = (decimal)account.CurrentBalance,
 
                     };
-                    // Barcode was just set to the first account's token, so this lookup returns
-                    // that first account.
                     transactionData.StoredValueInfo.AccountId = account.Accounts.Where(x => x.Token == transactionData.StoredValueInfo.Barcode).FirstOrDefault().Id.ToString();
                     transactionData.Token = account.Accounts[0].Token;
                     logger
