@@ -20,7 +20,7 @@ namespace Stubs
         private long nextTxnId = 100001;
         private int nextBatchId = 1;
         private readonly Dictionary<long, decimal> approvedAuths = new Dictionary<long, decimal>();
-        private readonly Dictionary<string, (long TxnId, decimal Amount)> salesByClientTxnId = new Dictionary<string, (long, decimal)>();
+        private readonly Dictionary<long, decimal> sales = new Dictionary<long, decimal>();
         private List<(long TxnId, decimal Amount)> openBatch;
 
         public List<PosRequest> Requests { get; } = new List<PosRequest>();
@@ -61,7 +61,7 @@ namespace Stubs
                     var saleRsp = Authorize(sale.Block1.CardData, sale.Block1.Amt, rsp.GatewayTxnId);
                     if (saleRsp.RspCode == "00")
                     {
-                        salesByClientTxnId[header.ClientTxnId ?? ""] = (rsp.GatewayTxnId, sale.Block1.Amt);
+                        sales[rsp.GatewayTxnId] = sale.Block1.Amt;
                         Batch().Add((rsp.GatewayTxnId, sale.Block1.Amt));
                         rsp.BatchId = nextBatchId;
                     }
@@ -78,11 +78,11 @@ namespace Stubs
                     rsp.BatchId = nextBatchId;
                     return response;
                 case PosCreditReversalReqType reversal:
-                    var found = salesByClientTxnId.TryGetValue(reversal.Block1.ClientTxnId ?? "", out var original) && original.Amount == reversal.Block1.Amt;
+                    var found = sales.TryGetValue(reversal.Block1.GatewayTxnId, out var original) && original == reversal.Block1.Amt;
                     if (found)
                     {
-                        salesByClientTxnId.Remove(reversal.Block1.ClientTxnId);
-                        openBatch?.Remove(original);
+                        sales.Remove(reversal.Block1.GatewayTxnId);
+                        openBatch?.Remove((reversal.Block1.GatewayTxnId, original));
                     }
                     return Item(response, ItemChoiceType.CreditReversal, found
                         ? new AuthRspStatusType() { RspCode = "00", RspText = "APPROVAL" }

@@ -1,7 +1,8 @@
 // Stand-in for the VeCash card provider's REST API. It keeps account holders, their card accounts,
 // unregistered cards, per-equipment required fields and terms, and which tokens accepted which
 // terms, in memory, and answers by their rules: the Bearer token, PINs, balances, identities in
-// use and accepted terms.
+// use and accepted terms. A sale or load whose id was approved before gets the same answer again
+// and moves no money.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +42,7 @@ namespace Stubs
         private int nextId = 1;
         private readonly Dictionary<string, Card> cards = new Dictionary<string, Card>();
         private readonly List<Holder> holders = new List<Holder>();
+        private readonly Dictionary<Guid, PurchaseResponseVECASHDto> approved = new Dictionary<Guid, PurchaseResponseVECASHDto>();
 
         public Card AddCard(string token, decimal balance)
         {
@@ -200,6 +202,8 @@ namespace Stubs
         {
             lock (sync)
             {
+                if (approved.TryGetValue(sale.id, out var done))
+                    return (200, done);
                 if (!cards.TryGetValue(sale.accountToken ?? "", out var card))
                     return Detail(404, "Invalid account token");
 
@@ -218,7 +222,7 @@ namespace Stubs
                 }
 
                 var holder = card.Holder == null ? null : Dto(card.Holder, card);
-                return (200, new PurchaseResponseVECASHDto() { id = sale.id, accountToken = card.Token, totalAmount = amount, currentBalance = (double)card.Balance, accountHolder = holder });
+                return (200, approved[sale.id] = new PurchaseResponseVECASHDto() { id = sale.id, accountToken = card.Token, totalAmount = amount, currentBalance = (double)card.Balance, accountHolder = holder });
             }
         }
 

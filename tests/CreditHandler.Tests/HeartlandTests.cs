@@ -81,14 +81,14 @@ namespace CreditHandler.Tests
         }
 
         [Fact]
-        public void CardSaleIsReversedByItsClientTxnId()
+        public void CardSaleIsReversedByItsGatewayTxnId()
         {
             var sale = TestKiosk.Sale(6M, TestKiosk.Visa);
             heartland.ProcessTransaction(sale);
 
             var reversal = TestKiosk.Sale(6M, TestKiosk.Visa);
             reversal.TransactionType = TransactionType.Reversal;
-            reversal.TransactionId = sale.TransactionId2;
+            reversal.TransactionId = sale.TransactionId;
             heartland.ProcessTransaction(reversal);
 
             Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, reversal.Status);
@@ -116,10 +116,9 @@ namespace CreditHandler.Tests
             heartland.TestCredentials();
             Assert.Equal("Pass", heartland.TestHeartlandCredentials().Keys.Single());
 
-            // A wrong password is answered with a gateway error, which neither call reads.
             kiosk.Configuration.Settings[SettingNames.CREDITHANDLER_HEARTLAND_PASSWORD] = "wrong";
             heartland.TestCredentials();
-            Assert.Equal("Pass", heartland.TestHeartlandCredentials().Keys.Single());
+            Assert.Equal(new KeyValuePair<string, string>("False", "Authentication Error"), heartland.TestHeartlandCredentials().Single());
             var sale = TestKiosk.Sale(2M, TestKiosk.Visa);
             heartland.ProcessTransaction(sale);
             Assert.Equal(CreditHandlerTransactionStatus.FAILURE, sale.Status);
@@ -132,6 +131,8 @@ namespace CreditHandler.Tests
         [Fact]
         public void CardTypesAndBarcodes()
         {
+            // A blank entry in the prefix list matches no barcode.
+            kiosk.Configuration.Settings[SettingNames.CREDITHANDLER_CASHCARD_PREFIX] = "VE, ";
             var storedValue = TestKiosk.Swipe(";6277220000000001=3012?");
             var credit = TestKiosk.Swipe(TestKiosk.Visa);
             heartland.GetCardDataType(storedValue);

@@ -116,6 +116,8 @@ namespace CreditHandler.Tests
             Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, Register("6396210000001002", "ann@mail.test", "pw").Reg.Status);
             Assert.Equal(new[] { "6396210000001001", "6396210000001002" }, server.CardManagement.Find("ann@mail.test").Cards);
 
+            Assert.NotNull(Register("12", "eve@mail.test", "pw").Alert);
+
             var (taken, takenAlert) = Register("6396210000001001", "bob@mail.test", "pw");
             Assert.Equal((CreditHandlerTransactionStatus.FAILURE, "Card is already registered", "NewCardRegistrationFailed"), (taken.Status, taken.Message, takenAlert));
 

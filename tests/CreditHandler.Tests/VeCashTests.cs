@@ -52,6 +52,8 @@ namespace CreditHandler.Tests
         public void BarcodePayments(bool caseSensitive, string barcode, bool isPayment)
         {
             kiosk.Configuration.Settings[SettingNames.CREDITHANDLER_CASHCARD_CASESENSITIVE] = caseSensitive.ToString();
+            // A blank entry in the prefix list matches no barcode.
+            kiosk.Configuration.Settings[SettingNames.CREDITHANDLER_CASHCARD_PREFIX] = "VE,";
 
             Assert.Equal(isPayment, client.IsBarcodePayment(barcode));
             Assert.Equal(isPayment, client.HasAccountManagement());
@@ -82,7 +84,8 @@ namespace CreditHandler.Tests
         {
             var card = known ? Registered(token, balance) : null;
 
-            var sale = Run(TestKiosk.Sale(4.75M, barcode: token));
+            // The kiosk retries the sale, and the retry moves no money again.
+            var sale = Run(Run(TestKiosk.Sale(4.75M, barcode: token)));
 
             Assert.Equal(status, sale.Status);
             Assert.Equal((decimal?)balanceAfter, card?.Balance);
@@ -122,7 +125,7 @@ namespace CreditHandler.Tests
             if (track2 != null)
                 load.CardSwipes.Add(TestKiosk.Swipe(track2));
 
-            Run(load);
+            Run(Run(load));
 
             Assert.Equal((status, balanceAfter), (load.Status, card.Balance));
             Assert.Equal(status == CreditHandlerTransactionStatus.SUCCESS, kiosk.Service.Reloads.Contains(load));
@@ -182,13 +185,21 @@ namespace CreditHandler.Tests
         }
 
         [Fact]
+        public void UsatSwipePurchase()
+        {
+            var card = Registered("6396210000000777", 10M);
+            var sale = Run(TestKiosk.Sale(4M, ";6396210000000777=3012?"));
+            Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 6M), (sale.Status, card.Balance));
+        }
+
+        [Fact]
         public void CardCallsPassToHeartland()
         {
             var sale = Run(TestKiosk.Sale(6M, TestKiosk.Visa));
             Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, sale.Status);
             Assert.Matches(@"^\d{6} \(Visa\)$", sale.AuthorizationCode);
 
-            var reversal = Run(new TransactionData() { TransactionType = TransactionType.Reversal, TransactionId = sale.TransactionId2, Sale = sale.Sale, CardSwipes = sale.CardSwipes });
+            var reversal = Run(new TransactionData() { TransactionType = TransactionType.Reversal, TransactionId = sale.TransactionId, Sale = sale.Sale, CardSwipes = sale.CardSwipes });
             Assert.Equal(CreditHandlerTransactionStatus.SUCCESS, reversal.Status);
 
             var register = Run(new TransactionData() { TransactionType = TransactionType.Register, Barcode = "VE6001", StoredValueInfo = new AccountInfo() });
@@ -209,6 +220,7 @@ namespace CreditHandler.Tests
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 10M), (account.Status, account.StoredValueInfo.Balance));
 
             var sale = Run(TestKiosk.Sale(4M, barcode: "VE7001"), heartland);
+            Run(sale, heartland);
             Assert.Equal((CreditHandlerTransactionStatus.SUCCESS, 6M, 6M), (sale.Status, sale.StoredValueInfo.Balance, card.Balance));
         }
     }

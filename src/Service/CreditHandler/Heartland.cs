@@ -421,11 +421,10 @@ namespace Service.CreditHandler
                 if (string.IsNullOrEmpty(transaction.TransactionId2))
                     transaction.TransactionId2 = Guid.NewGuid().ToString();
 
-                // A new id is generated on every call. TransactionId2 is filled for the record but
-                // is not part of this body.
+                // The id is TransactionId2, so a retry of the same transaction sends the same id.
                 PurchaseVECashDto purchase = new PurchaseVECashDto()
                 {
-                    id = Guid.NewGuid(),
+                    id = Guid.Parse(transaction.TransactionId2),
                     accountToken = transaction.GetStoredValueCardNumber(),
                     equipmentId = configurationService.GetValue(SettingNames.NAME),
                     saleType = "SALE",
@@ -561,7 +560,7 @@ namespace Service.CreditHandler
                             sendReload = true;
                             logger.Info($"Heartland Reload: ID:{transaction.Id} Dependent Credit Card Transaction has been approved ID:{transaction.ReloadTransactionId} Amount:{transaction.ReloadTransaction.ReloadAmount:c}");
                         }
-                        else if (offlineCC)
+                        else if (offlineCC && transaction.ReloadTransaction != null)
                         {
                             transaction.ReloadTransaction.Offline = true;
                         }
@@ -1063,14 +1062,14 @@ namespace Service.CreditHandler
                 request.ItemElementName = ItemChoiceType1.CreditReversal;
                 PosCreditReversalReqType data = new PosCreditReversalReqType();
 
-                long clientTxnId = 0;
+                long gatewayTxnId = 0;
 
-                // TransactionId is parsed as a long and sent as the ClientTxnId. Only numeric ids
-                // can be reversed.
-                if (long.TryParse(transaction.TransactionId, out clientTxnId))
+                // TransactionId holds the sale's GatewayTxnId; it is parsed as a long and sent as
+                // the GatewayTxnId. Only numeric ids can be reversed.
+                if (long.TryParse(transaction.TransactionId, out gatewayTxnId))
                 {
                     data.Block1 = new CreditReversalReqBlock1Type();
-                    data.Block1.ClientTxnId = clientTxnId.ToString();
+                    data.Block1.GatewayTxnId = gatewayTxnId;
                 }
                 else
                 {
@@ -1375,8 +1374,8 @@ namespace Service.CreditHandler
         }
 
         /// <summary>
-        /// "Pass" only means SendMessage returned without throwing. The gateway reply code is not
-        /// checked, and a null response also counts as Pass.
+        /// "Pass" means the gateway answered with code 0. A gateway error gives "False" with its
+        /// message, and a null response (no endpoint) throws into the catch.
         /// </summary>
         public Dictionary<string, string> TestHeartlandCredentials()
         {
@@ -1389,7 +1388,14 @@ namespace Service.CreditHandler
                     ItemElementName = ItemChoiceType1.TestCredentials
                 };
                 PosResponse response = SendMessage(testCredentials);
-                result.Add("Pass", "Pass");
+                if (response.Ver10.Header.GatewayRspCode == 0)
+                {
+                    result.Add("Pass", "Pass");
+                }
+                else
+                {
+                    result.Add("False", response.Ver10.Header.GatewayRspMsg);
+                }
 
             }
             catch(Exception e)
@@ -1409,12 +1415,12 @@ namespace Service.CreditHandler
             // The flag is reset on every check. GetClientRequest and HasAccountManagement depend
             // on the last barcode checked here.
             isVECard = false;
-            // The comma-separated prefix list is re-read on every call. A setting with an empty
-            // entry yields "", and every barcode starts with "", so every barcode would count as
-            // this kind.
+            // The comma-separated prefix list is re-read on every call. Blank entries are dropped,
+            // since every barcode starts with "".
             veCardPrefix = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_PREFIX)
                 .Split(',')
                 .Select(p => p.Trim())
+                .Where(p => p.Length > 0)
                 .ToList();
 
             if (!string.IsNullOrEmpty(barcode))
@@ -1500,6 +1506,7 @@ namespace Service.CreditHandler
             veCardPrefix = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_PREFIX)
                 .Split(',')
                 .Select(p => p.Trim())
+                .Where(p => p.Length > 0)
                 .ToList();
 
             // The attempt is recorded before dispatch. Every branch below works on that attempt.

@@ -75,11 +75,9 @@ namespace Service.CreditHandler
             //setup a cancellation token
             CancellationTokenSource cts = new CancellationTokenSource();
 
-            // Assumes a non-empty card number has at least 4 characters; a shorter one makes
-            // Substring throw before the try block, and the async void method cannot pass that to
-            // its caller. This field is shared, so overlapping registrations overwrite each
-            // other's last four digits.
-            cardLast4 = string.IsNullOrEmpty(reg.CardRegistration.CardNumber) ? "NULL" : reg.CardRegistration.CardNumber.Substring(reg.CardRegistration.CardNumber.Length - 4);
+            // A card number shorter than 4 characters is kept whole. This field is shared, so
+            // overlapping registrations overwrite each other's last four digits.
+            cardLast4 = string.IsNullOrEmpty(reg.CardRegistration.CardNumber) ? "NULL" : reg.CardRegistration.CardNumber.Substring(Math.Max(0, reg.CardRegistration.CardNumber.Length - 4));
 
             // Only the timeout is handled here. Other failures are caught inside DoRegistration,
             // which sets the result itself.
@@ -114,8 +112,8 @@ namespace Service.CreditHandler
         /// <returns></returns>
         private async Task DoRegistration(TransactionData reg, CancellationTokenSource cts)
         {
-            // The token only prevents the task from starting if it is already cancelled. Once
-            // running, the blocking service calls ignore it.
+            // The token prevents the task from starting if it is already cancelled, and ends the
+            // wait for it once cancelled; the blocking service calls themselves run on.
             await Task.Factory.StartNew(() =>
             {
                 // Declared outside the try so the catch block can put the masked card metadata in
@@ -244,7 +242,7 @@ namespace Service.CreditHandler
                     reg.Status = CreditHandlerTransactionStatus.FAILURE;
                     DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationFailed", pmd));
                 }
-            }, cts.Token);
+            }, cts.Token).WaitAsync(cts.Token);
         }
 
         /// <summary>

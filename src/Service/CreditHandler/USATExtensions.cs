@@ -270,9 +270,8 @@ namespace Service.CreditHandler
         public static long ToIntegerCurrency(this decimal value)
         {
             // Currency to cents with midpoints rounded away from zero, e.g. 12.345 becomes 1235
-            // and -0.005 becomes -1. The int cast throws OverflowException beyond int range (about
-            // 21,474,836.47) even though the return type is long.
-            return (int)Math.Round((100 * value), MidpointRounding.AwayFromZero);
+            // and -0.005 becomes -1.
+            return (long)Math.Round((100 * value), MidpointRounding.AwayFromZero);
         }
     }
 }

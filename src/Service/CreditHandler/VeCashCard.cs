@@ -107,7 +107,7 @@ namespace Service.CreditHandler {
             isVECard = false;
             // Refreshes the configured prefix list so that setting changes take effect without a
             // restart. A missing setting makes the Split call throw here.
-            veCardPrefix = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_PREFIX).Split(',').Select(p => p.Trim()).ToList();
+            veCardPrefix = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_PREFIX).Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
             if (string.IsNullOrEmpty(barcode) == false) {
                 // Besides answering the question, this sets isVECard and isUSATCard as side
                 // effects that later request routing depends on.
@@ -128,7 +128,7 @@ namespace Service.CreditHandler {
         public bool IsVeCashCard(string barcode) {
             isUSATCard = false;
             var ckCaseSensitive = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_CASESENSITIVE, false);
-            veCardPrefix = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_PREFIX).Split(',').Select(p => p.Trim()).ToList();
+            veCardPrefix = configurationService.GetValue(SettingNames.CREDITHANDLER_CASHCARD_PREFIX).Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
             if (!string.IsNullOrEmpty(barcode)) {
                 if (!ckCaseSensitive) {
                     // In case-insensitive mode the barcode is lowered and uppered, but the
@@ -195,10 +195,11 @@ namespace Service.CreditHandler {
                     // the card data before the stored-value or credit decision is made.
                     transaction.CardSwipes.ForEach(x => GetCardDataType(x));
                     if (transaction.IsStoredValue()) {
-                        // Either test routes the transaction to the provider. isUSATCard may
-                        // already be true from the swipe classification even when the account
-                        // number fails the prefix check.
-                        if (IsVeCashCard(accountName) || isUSATCard) {
+                        // Either test routes the transaction to the provider. isUSATCard, set by
+                        // the swipe classification, is read first because IsVeCashCard clears
+                        // it, so a USAT swipe routes even when the account number fails the
+                        // prefix check.
+                        if (isUSATCard || IsVeCashCard(accountName)) {
                             StoredValueVECardPurchase(transaction);
                         }
                     } else
@@ -463,12 +464,11 @@ namespace Service.CreditHandler {
                     }
                     var sendTransaction = false;
                     if (string.IsNullOrEmpty(transaction.TransactionId2)) {
-                        // Assigned once, and a retry keeps it. The request's own id is a fresh
-                        // Guid on every call.
+                        // Assigned once, and a retry keeps it as the request's id.
                         transaction.TransactionId2 = Guid.NewGuid().ToString();
                     }
                     ReloadCashCardDto requestData = new ReloadCashCardDto() {
-                        id = Guid.NewGuid(),
+                        id = Guid.Parse(transaction.TransactionId2),
                         accountToken = transaction.StoredValueInfo.Barcode,
                         equipmentId = configurationService.GetValue(SettingNames.NAME),
                         saleType = "LOAD",
@@ -487,7 +487,7 @@ namespace Service.CreditHandler {
                             sendTransaction = true;
                             logger.Info(string.Format("Heartland Reload: ID:{0} Dependent Credit Card Transaction has been approved ID:{1} Amount:{2:c}", transaction.Id, transaction.ReloadTransactionId, transaction.ReloadTransaction.ReloadAmount));
                         }
-                        else if (offlineCC) {
+                        else if (offlineCC && transaction.ReloadTransaction != null) {
                             transaction.ReloadTransaction.Offline = true;
                         }
                     }
@@ -555,8 +555,9 @@ namespace Service.CreditHandler {
                     creditHandlerService.SaveToDB(transaction);
                 }
                 else {
-                    // Other failures are expected to carry a JSON code and message.
-                    var response = JsonConvert.DeserializeObject<DeclinedResponseDto>(t1.Result.Substring(t1.Result.IndexOf("{")));
+                    // Other failures are expected to carry a JSON code and message; a body without
+                    // one is logged as it is.
+                    var response = t1.Result.Contains("{") ? JsonConvert.DeserializeObject<DeclinedResponseDto>(t1.Result.Substring(t1.Result.IndexOf("{"))) : new DeclinedResponseDto() { message = t1.Result };
                     logger.Error(string.Format("Heartland Reload Failure: ({0} {1})  {2}: {3}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, response.code, response.message));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
@@ -1059,10 +1060,10 @@ namespace Service.CreditHandler {
                     transaction.TransactionId2 = Guid.NewGuid().ToString();
                 }
 
-                // totalAmount is sent as Sale.GrandTotal. A new Guid is generated per attempt, so
-                // a retry is a new sale as far as the request id goes.
+                // totalAmount is sent as Sale.GrandTotal. The id is TransactionId2, so a retry is
+                // the same sale as far as the request id goes.
                 PurchaseVECashDto account = new PurchaseVECashDto() {
-                    id = Guid.NewGuid(),
+                    id = Guid.Parse(transaction.TransactionId2),
                     accountToken = transaction.GetStoredValueVeCashCardNumber(isUSATCard),
                     equipmentId = configurationService.GetValue(SettingNames.NAME),
                     saleType = "SALE",

@@ -63,9 +63,9 @@ namespace CreditHandler.Commands.Adaria
                         amtByteArr = x;
                     }
 
-                // Date & Time
-                byte[] dateArr = new byte[] { (byte)(DateTime.UtcNow.Year % 100), (byte)DateTime.Now.Month, (byte)DateTime.Now.Day };
-                byte[] timeArr = new byte[] { (byte)DateTime.Now.Hour, (byte)DateTime.Now.Minute, (byte)DateTime.Now.Second };
+                // Date & Time, local and in BCD like the amount
+                byte[] dateArr = Convert.FromHexString(DateTime.Now.ToString("yyMMdd"));
+                byte[] timeArr = Convert.FromHexString(DateTime.Now.ToString("HHmmss"));
 
                 byte[] purchCommandByteArr = new byte[] { 0x02, 0x02, 0x03, 0x00, 0x00, 0x1E, 0x01, 0xD2, 0x00, 0x00, 0x00, 0x18, 0x9F, 0x02, 0x06 };
                 purchCommandByteArr = purchCommandByteArr.Concat(amtByteArr).ToArray();
@@ -114,9 +114,10 @@ namespace CreditHandler.Commands.Adaria
             else
                 this.response = this.response.Concat(response).ToArray();
 
-            // A reply of at least 39 bytes is treated as the final answer; byte 15 holds 0x05 for
-            // approval, anything else counts as declined.
-            if (this.response.Length >= 39)
+            // A reply of at least 39 bytes that holds its card brand and last 4 digits is treated
+            // as the final answer; byte 15 holds 0x05 for approval, anything else counts as
+            // declined.
+            if (this.response.Length >= 39 && this.response.Length >= 35 + this.response[27])
             {
                 if (this.response[15] == 0x05)
                 {

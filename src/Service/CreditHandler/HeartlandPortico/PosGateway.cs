@@ -124,7 +124,7 @@ namespace Service.CreditHandler.HeartlandPortico
 
     public class CreditReversalReqBlock1Type
     {
-        public string ClientTxnId { get; set; }
+        public long GatewayTxnId { get; set; }
         public decimal Amt { get; set; }
     }
 
