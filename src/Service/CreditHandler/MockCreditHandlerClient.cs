@@ -44,13 +44,7 @@ namespace Service.CreditHandler
             Task.Delay(500).Wait(); // simulate processing delay
 
             // The final status is set on the object only and is not saved again here.
-            var output = outputStatus;
-            // Every value falls through to default, so the transaction always ends with the
-            // configured status.
-            switch (outputStatus)
-            {
-                default: transaction.Status = output; break;
-            }
+            transaction.Status = outputStatus;
         }
 
         public void GetCardDataType(CardData cardData)
