@@ -118,7 +118,7 @@ namespace Service.CreditHandler
             {
                 // Declared outside the try so the catch block can put the masked card metadata in
                 // its alert.
-                string pmd = string.Empty;
+                string metadata = string.Empty;
 
                 try
                 {
@@ -138,15 +138,15 @@ namespace Service.CreditHandler
                             {
                                 // Metadata for logs and alerts prefers the email address, then the
                                 // mobile number, then the card digits alone.
-                                pmd = "Card #: ***************" + cardLast4 + ", Email Address: " + reg.CardRegistration.EmailAddress;
+                                metadata = "Card #: ***************" + cardLast4 + ", Email Address: " + reg.CardRegistration.EmailAddress;
                             }
                             else if (!string.IsNullOrEmpty(reg.CardRegistration.MobileNumber))
                             {
-                                pmd = "Card #: ***************" + cardLast4 + ", Mobile #: " + reg.CardRegistration.MobileNumber;
+                                metadata = "Card #: ***************" + cardLast4 + ", Mobile #: " + reg.CardRegistration.MobileNumber;
                             }
                             else
                             {
-                                pmd = "Card #: ***************" + cardLast4;
+                                metadata = "Card #: ***************" + cardLast4;
                             }
 
                             psPortTypeClient client = GetClient();
@@ -196,22 +196,22 @@ namespace Service.CreditHandler
                                 // throw and end up in the general catch as an error.
                                 if (tokenResponse.returnCode == 1)
                                 {
-                                    logger.Info("New card registration success.  Response Message: " + tokenResponse.returnMessage + ", MetaData: " + pmd);
+                                    logger.Info("New card registration success.  Response Message: " + tokenResponse.returnMessage + ", MetaData: " + metadata);
                                     reg.TransactionResult = $"{RegistrationResult.SUCCESS}";
                                     // The success message includes the configured website URL.
                                     reg.Message = responseString ?? "";
                                     reg.Status = CreditHandlerTransactionStatus.SUCCESS;
-                                    DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationSuccess", pmd));
+                                    DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationSuccess", metadata));
                                 }
                                 else
                                 {
-                                    logger.Warn("New card registration failed.  Response Message: " + tokenResponse.returnMessage + ", MetaData: " + pmd);
+                                    logger.Warn("New card registration failed.  Response Message: " + tokenResponse.returnMessage + ", MetaData: " + metadata);
                                     reg.TransactionResult = $"{RegistrationResult.ERROR}";
                                     // The service's own message is passed back to the user on
                                     // failure.
                                     reg.Message = tokenResponse.returnMessage ?? "";
                                     reg.Status = CreditHandlerTransactionStatus.FAILURE;
-                                    DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationFailed", pmd));
+                                    DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationFailed", metadata));
                                 }
                             }
                             else
@@ -220,7 +220,7 @@ namespace Service.CreditHandler
                                 reg.TransactionResult = $"{RegistrationResult.ERROR}";
                                 reg.Message = "There was an error processing this request";
                                 reg.Status = CreditHandlerTransactionStatus.FAILURE;
-                                DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationFailed", pmd));
+                                DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationFailed", metadata));
                             }
                         }
                         else
@@ -240,7 +240,7 @@ namespace Service.CreditHandler
                     reg.TransactionResult = $"{RegistrationResult.ERROR}";
                     reg.Message = "There was an error processing this request";
                     reg.Status = CreditHandlerTransactionStatus.FAILURE;
-                    DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationFailed", pmd));
+                    DeviceAlert?.Invoke(this, new DeviceAlertArgs("NewCardRegistrationFailed", metadata));
                 }
             }, cts.Token).WaitAsync(cts.Token);
         }
@@ -264,7 +264,7 @@ namespace Service.CreditHandler
                     // Both limits are set to int.MaxValue, so large responses are not rejected for
                     // size.
                     https.MaxBufferSize = Int32.MaxValue;
-                    https.MaxReceivedMessageSize = 2147483647;
+                    https.MaxReceivedMessageSize = Int32.MaxValue;
 
                     //create the encoding configuration settings
                     MtomMessageEncodingBindingElement encoding = new MtomMessageEncodingBindingElement()
@@ -273,16 +273,16 @@ namespace Service.CreditHandler
                     };
 
                     //create the custom binding configuration
-                    CustomBinding cb = new CustomBinding(encoding, https);
+                    CustomBinding customBinding = new CustomBinding(encoding, https);
 
                     //create the endpoint address
-                    EndpointAddress ea = new EndpointAddress(registrationServiceAddress);
+                    EndpointAddress endpointAddress = new EndpointAddress(registrationServiceAddress);
 
                     //specify that we'll accept TLS1.2 connections
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
                     //create the client
-                    client = new psPortTypeClient(cb, ea);
+                    client = new psPortTypeClient(customBinding, endpointAddress);
 
                 }
                 else
