@@ -52,7 +52,7 @@ namespace Service.CreditHandler
         #region VE Card Payment Methods
         public PosGatewayInterfaceClient GetClient()
         {
-            PosGatewayInterfaceClient c = null;
+            PosGatewayInterfaceClient gatewayClient = null;
 
             try
             {
@@ -68,7 +68,7 @@ namespace Service.CreditHandler
                     var customBinding = new CustomBinding(textBE, httpsBE);
 
                     var endpointAddress = new EndpointAddress(endpoint);
-                    c = new PosGatewayInterfaceClient(customBinding, endpointAddress);
+                    gatewayClient = new PosGatewayInterfaceClient(customBinding, endpointAddress);
                 }
                 else
                 {
@@ -83,7 +83,7 @@ namespace Service.CreditHandler
             }
 
 
-            return c;
+            return gatewayClient;
 
         }
 
@@ -604,9 +604,8 @@ namespace Service.CreditHandler
                 request.Content = new StringContent(JsonConvert.SerializeObject(reload), Encoding.UTF8, "application/json");
 
                 // The request body already holds the real card number. The placeholder only
-                // affects the copy kept in TransactionRequest, and the doubled semicolon is
-                // harmless.
-                reload.card_number = (transaction.Barcode?.Length > 0 ? "**** BARCODE ****" : "**** CARD_SWIPE ****"); ;
+                // affects the copy kept in TransactionRequest.
+                reload.card_number = (transaction.Barcode?.Length > 0 ? "**** BARCODE ****" : "**** CARD_SWIPE ****");
                 transaction.TransactionRequest = JsonConvert.SerializeObject(reload);
 
                 var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
@@ -854,8 +853,6 @@ namespace Service.CreditHandler
 
                 request.Ver10.Transaction = transaction;
 
-                request.ToXml();
-
 
             }
             catch (Exception ex)
@@ -1092,8 +1089,7 @@ namespace Service.CreditHandler
                 // A reversal succeeds only when the gateway code is 0 and the issuer RspCode is
                 // "00". Every other combination is FAILURE.
                 if (response != null
-                    && response.Ver10?.Header?.GatewayRspCode == 0
-                    && response != null)
+                    && response.Ver10?.Header?.GatewayRspCode == 0)
                 {
                     if ((response.Ver10?.Transaction?.Item) != null)
                     {
@@ -1196,7 +1192,7 @@ namespace Service.CreditHandler
 
         public void CreditSale(TransactionData transaction)
         {
-            string str = string.Empty;
+            string rspText = string.Empty;
             try
             {
                 var startTime = DateTime.Now;
@@ -1245,16 +1241,14 @@ namespace Service.CreditHandler
                     // includes building the request and creating the client.
                     transaction.Duration = Convert.ToInt32((endTime - startTime).TotalMilliseconds);
                     transaction.TransactionResult += response.ToXml();
-                    var results = transaction.TransactionResult;
 
                     // RspText is read from the accumulated result of all attempts. The first tag
                     // found wins, so an earlier attempt's text can appear in Message.
-                    str = GetStrBetweenTags(results, "<RspText>", "</RspText>");
+                    rspText = GetStrBetweenTags(transaction.TransactionResult, "<RspText>", "</RspText>");
                     // This can be null when there is no response.
                     transaction.TransactionId = response?.Ver10?.Header?.GatewayTxnId.ToString();
                     if (response != null 
-                        && response.Ver10?.Header?.GatewayRspCode == 0
-                        && response != null)
+                        && response.Ver10?.Header?.GatewayRspCode == 0)
                     {
                         if(response.Ver10?.Transaction?.Item != null)
                         {
@@ -1303,7 +1297,7 @@ namespace Service.CreditHandler
                             }
                             else
                             {
-                                transaction.Message = str ?? "";
+                                transaction.Message = rspText ?? "";
                                 transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                                 logger.Info($"Credit Sale: Transaction - Error: {transaction.Id} {transaction.TransactionId} Gateway Response {response?.Ver10?.Header?.GatewayRspCode}-{response?.Ver10?.Header?.GatewayRspMsg}");
                             }
@@ -1311,7 +1305,7 @@ namespace Service.CreditHandler
                         }
                         else
                         {
-                            transaction.Message = str ?? "";
+                            transaction.Message = rspText ?? "";
                             transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                             logger.Info($"Credit Sale: Transaction - Error: {transaction.Id} {transaction.TransactionId} Gateway Response {response?.Ver10?.Header?.GatewayRspCode}-{response?.Ver10?.Header?.GatewayRspMsg}");
                         }
@@ -1321,7 +1315,7 @@ namespace Service.CreditHandler
                     }
                     else
                     {
-                        transaction.Message = str ?? "";
+                        transaction.Message = rspText ?? "";
                         transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                         logger.Info($"Credit Sale: Transaction - Error: {transaction.Id} {transaction.TransactionId} Gateway Response {response?.Ver10?.Header?.GatewayRspCode}-{response?.Ver10?.Header?.GatewayRspMsg}");
                     }
@@ -1330,7 +1324,7 @@ namespace Service.CreditHandler
                 }
                 else
                 {
-                    transaction.Message = str ?? "";
+                    transaction.Message = rspText ?? "";
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
 
@@ -1411,7 +1405,7 @@ namespace Service.CreditHandler
         #region Common Methods
         public bool IsBarcodePayment(string barcode)
         {
-            bool override1 = false;
+            bool isPayment = false;
             // The flag is reset on every check. GetClientRequest and HasAccountManagement depend
             // on the last barcode checked here.
             isVECard = false;
@@ -1428,7 +1422,7 @@ namespace Service.CreditHandler
                 if (veCardPrefix != null && veCardPrefix.Any(barcode.StartsWith))
                 {
                     logger.Info($"IsBarcodePayment = True " + barcode + " is correct length for VECARD");
-                    override1 = true;
+                    isPayment = true;
                     isVECard = true;
                 }
                 else if (barcode.Length != 14)
@@ -1438,11 +1432,11 @@ namespace Service.CreditHandler
                 else
                 {
                     logger.Info($"IsBarcodePayment = True " + barcode + " is correct length for USConnect");
-                    override1 = true;
+                    isPayment = true;
                 }
             }
 
-            return override1;
+            return isPayment;
         }
         public bool HasBarcodePayment()
         {
