@@ -209,7 +209,7 @@ namespace Service.CreditHandler {
                         // There is no processor reference for a zero-total sale, so the current
                         // Unix time in seconds becomes the transaction id. Two such sales in the
                         // same second get the same id.
-                        transaction.TransactionId = ((Int64)new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds()).ToString();
+                        transaction.TransactionId = new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString();
                         transaction.TransactionResult = "SUCCESS - Zero amount transaction " + transaction.TransactionId;
                         transaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                         // A zero-total sale that carries a reload amount is not written as a sale
@@ -283,7 +283,7 @@ namespace Service.CreditHandler {
             HttpRequestMessage request = null;
 
             Uri url;
-            StringBuilder bd = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
 
             // Plain requests take the UsConnect base URI, with the action appended as given and no
             // api-version.
@@ -309,17 +309,17 @@ namespace Service.CreditHandler {
                     bool first = true;
                     foreach (var item in qs) {
                         if (!first) {
-                            bd.Append("&");
+                            sb.Append("&");
                         } else {
-                            bd.Append("?");
+                            sb.Append("?");
                         }
-                        bd.AppendFormat("{0}={1}", Uri.EscapeDataString(item.Key), Uri.EscapeDataString(item.Value));
+                        sb.AppendFormat("{0}={1}", Uri.EscapeDataString(item.Key), Uri.EscapeDataString(item.Value));
 
                         first = false;
                     }
                 }
 
-                url = new Uri(uri + action + bd.ToString());
+                url = new Uri(uri + action + sb.ToString());
             }
 
             try {
@@ -374,17 +374,17 @@ namespace Service.CreditHandler {
 
             try {
                 var request = GetClientRequest(HttpMethod.Get, $"/Equipment/{kioskName}/RequiredFields");
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
                 // Blocking waits are used throughout the class, so every call runs synchronously
                 // on the caller's thread.
-                t.Wait();
+                response.Wait();
 
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
 
-                if (t.Result.IsSuccessStatusCode) {
-                    var account = JsonConvert.DeserializeObject<VeCashCardRequiredFields>(t1.Result);
-                    string result = account?.FirstName + "," + account?.LastName + "," + account?.Email + "," + account?.PhoneNumber;
+                if (response.Result.IsSuccessStatusCode) {
+                    var requiredFields = JsonConvert.DeserializeObject<VeCashCardRequiredFields>(data.Result);
+                    string result = requiredFields?.FirstName + "," + requiredFields?.LastName + "," + requiredFields?.Email + "," + requiredFields?.PhoneNumber;
                     configurationService.SetValue(SettingNames.STOREDVALUE_REQUIRED_FIELDS, result);
                 }
 
@@ -526,39 +526,39 @@ namespace Service.CreditHandler {
                 reloadCashCardDto.card_number = transaction.Barcode?.Length > 0 ? "**** BARCODE ****" : "**** CARD_SWIPE ****";
                 transaction.TransactionRequest = JsonConvert.SerializeObject(reloadCashCardDto);
 
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
 
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transaction.TransactionResult += string.Format("({0} {1}) {2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result);
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transaction.TransactionResult += string.Format("({0} {1}) {2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result);
 
-                if (t.Result.IsSuccessStatusCode) {
+                if (response.Result.IsSuccessStatusCode) {
                     // Parsing starts at the first "{", so any text before the JSON body is
                     // skipped. A body with no "{" makes Substring throw.
-                    var response = JsonConvert.DeserializeObject<PurchaseResponseVECASHDto>(t1.Result.Substring(t1.Result.IndexOf("{")));
+                    var reloadResult = JsonConvert.DeserializeObject<PurchaseResponseVECASHDto>(data.Result.Substring(data.Result.IndexOf("{")));
                     
-                    logger.Info(string.Format("Heartland Reload Success: AccountId: {0} New Available Balance: {1} ", response.id, response.currentBalance));
-                    transaction.StoredValueInfo.AccountId = response.id.ToString();
+                    logger.Info(string.Format("Heartland Reload Success: AccountId: {0} New Available Balance: {1} ", reloadResult.id, reloadResult.currentBalance));
+                    transaction.StoredValueInfo.AccountId = reloadResult.id.ToString();
                     // The balance returned by the provider replaces the local one. SaveReloadToDB
                     // runs before SaveToDB.
-                    transaction.StoredValueInfo.Balance = (decimal)response.currentBalance;
-                    transaction.TransactionId = response.id.ToString();
+                    transaction.StoredValueInfo.Balance = (decimal)reloadResult.currentBalance;
+                    transaction.TransactionId = reloadResult.id.ToString();
                     transaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                     creditHandlerService.SaveReloadToDB(transaction);
                     creditHandlerService.SaveToDB(transaction);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("UsConnect GetAccountInfo Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("UsConnect GetAccountInfo Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
                 }
                 else {
                     // Other failures are expected to carry a JSON code and message; a body without
                     // one is logged as it is.
-                    var response = t1.Result.Contains("{") ? JsonConvert.DeserializeObject<DeclinedResponseDto>(t1.Result.Substring(t1.Result.IndexOf("{"))) : new DeclinedResponseDto() { message = t1.Result };
-                    logger.Error(string.Format("Heartland Reload Failure: ({0} {1})  {2}: {3}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, response.code, response.message));
+                    var errorMsg = data.Result.Contains("{") ? JsonConvert.DeserializeObject<DeclinedResponseDto>(data.Result.Substring(data.Result.IndexOf("{"))) : new DeclinedResponseDto() { message = data.Result };
+                    logger.Error(string.Format("Heartland Reload Failure: ({0} {1})  {2}: {3}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, errorMsg.code, errorMsg.message));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
                 }
@@ -580,16 +580,16 @@ namespace Service.CreditHandler {
                                                "/Accounts/" + transaction.GetStoredValueVeCashCardNumber(isUSATCard) +
                                                "/AccountHolder");
 
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
                 is400Error = false;
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
                 // Only the body length is recorded, so that the holder's personal data stays out
                 // of TransactionResult.
-                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
-                if (t.Result.IsSuccessStatusCode) {
-                    var account = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(t1.Result);
+                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
+                if (response.Result.IsSuccessStatusCode) {
+                    var account = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(data.Result);
                     transaction.StoredValueInfo = new AccountInfo() {
                         AccountHolderId = account.Id.ToString(),
                         Barcode = transaction.GetStoredValueVeCashCardNumber(isUSATCard),
@@ -607,7 +607,7 @@ namespace Service.CreditHandler {
                     transaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                     creditHandlerService.SaveToDB(transaction);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.NotFound) {
+                else if (response.Result.StatusCode == HttpStatusCode.NotFound) {
                     if (isUSATCard) {
                         var checkBalanceUSAT = configurationService.GetValue(SettingNames.CHECK_BALANCE_USAT, true);
                         if (checkBalanceUSAT) {
@@ -644,14 +644,14 @@ namespace Service.CreditHandler {
                     }
 
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
 
                 } else {
-                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
                 }
@@ -672,26 +672,26 @@ namespace Service.CreditHandler {
                 // the holder id is appended as it is.
                 var request = GetClientRequest(HttpMethod.Get, "/AccountHolders/" + transaction.StoredValueInfo.AccountHolderId + "?PIN=" + EscapeQueryValue(transaction.StoredValueInfo.PinNumber));
 
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
                 is400Error = false;
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
-                if (t.Result.IsSuccessStatusCode) {
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
+                if (response.Result.IsSuccessStatusCode) {
                     logger.Info("UsConnect GetAccountInfo Success: AccountId: " + transaction.GetStoredValueVeCashCardNumber(isUSATCard));
                     transaction.Status = CreditHandlerTransactionStatus.SUCCESS;
                     transaction.TransactionMethod = TransactionMethod.Manual;
                     creditHandlerService.SaveToDB(transaction);
 
-                } else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                } else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
 
                 } else {
-                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard GetAccountInfo Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
 
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
@@ -730,64 +730,64 @@ namespace Service.CreditHandler {
 
                 // The PIN is not logged. Only the token and balance are.
                 logger.Debug($"VeCashCard_CreateAccount{account.Token} - **** -  {account.CurrentBalance}");
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
 
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
-                logger.Debug($"VeCashCard_CreateAccount{(int)t.Result.StatusCode} - {t.Result.ReasonPhrase} -  {t1.Result.Length}");
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
+                logger.Debug($"VeCashCard_CreateAccount{(int)response.Result.StatusCode} - {response.Result.ReasonPhrase} -  {data.Result.Length}");
                 ResultMessage = string.Empty;
-                if (t.Result.IsSuccessStatusCode) {
-                    var account2 = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(t1.Result);
+                if (response.Result.IsSuccessStatusCode) {
+                    var createdAccount = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(data.Result);
                     transactionData.StoredValueInfo = new AccountInfo() {
-                        AccountHolderId = account2.Id.ToString(),
+                        AccountHolderId = createdAccount.Id.ToString(),
                         Barcode = transactionData.Barcode,
-                        Balance = (decimal)account2.CurrentBalance,
-                        FirstName = account2.FirstName,
-                        LastName = account2.LastName,
-                        Email = account2.Email,
-                        PhoneNumber = account2.PhoneNumber,
-                        isSMSChecked = account2.UsePhone,
-                        isEmailChecked = account2.UseEmail,
-                        TermsDTO = account2.Terms
+                        Balance = (decimal)createdAccount.CurrentBalance,
+                        FirstName = createdAccount.FirstName,
+                        LastName = createdAccount.LastName,
+                        Email = createdAccount.Email,
+                        PhoneNumber = createdAccount.PhoneNumber,
+                        isSMSChecked = createdAccount.UsePhone,
+                        isEmailChecked = createdAccount.UseEmail,
+                        TermsDTO = createdAccount.Terms
                     };
                     // When the holder has several cards, the account whose token matches the
                     // scanned barcode is picked. Token is still taken from the first account
                     // below.
-                    if (account2.Accounts.Length > 1) {
-                        transactionData.StoredValueInfo.AccountId = account2.Accounts.Where(x => x.Token == transactionData.Barcode).First().Id;
+                    if (createdAccount.Accounts.Length > 1) {
+                        transactionData.StoredValueInfo.AccountId = createdAccount.Accounts.Where(x => x.Token == transactionData.Barcode).First().Id;
                     }
                     else {
-                        transactionData.StoredValueInfo.AccountId = account2.Accounts[0].Id.ToString();
+                        transactionData.StoredValueInfo.AccountId = createdAccount.Accounts[0].Id.ToString();
                     }
 
-                    transactionData.Token = account2.Accounts[0].Token;
+                    transactionData.Token = createdAccount.Accounts[0].Token;
                     transactionData.TransactionMethod = TransactionMethod.Manual;
                     transactionData.StoredValueInfo.StoredValueTransactionType = StoredValueTransactionType.REGISTER;
                     logger
                         .Info(string
                                   .Format("VECashCard GetAccountInfo Success: AccountId: {0} Balance: {1}",
-                                          transactionData.GetStoredValueVeCashCardNumber(isUSATCard), account2.Accounts[0].CurrentBalance));
+                                          transactionData.GetStoredValueVeCashCardNumber(isUSATCard), createdAccount.Accounts[0].CurrentBalance));
                     transactionData.Status = CreditHandlerTransactionStatus.SUCCESS;
                     creditHandlerService.SaveToDB(transactionData);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.Forbidden) {
+                else if (response.Result.StatusCode == HttpStatusCode.Forbidden) {
                     // Requires a JSON body with a "detail" field. Otherwise the parse throws and
                     // the outer catch logs it.
-                    ResultMessage = JObject.Parse(t1.Result)["detail"].ToString();
+                    ResultMessage = JObject.Parse(data.Result)["detail"].ToString();
                     transactionData.StoredValueInfo.StoredValueTransactionType = StoredValueTransactionType.EXISTINGACCOUNT;
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("VeCashCard Create Account Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard Create Account Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
 
                 } else {
-                    logger.Error(string.Format("VeCashCard Create Account Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard Create Account Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
                 }
@@ -821,26 +821,26 @@ namespace Service.CreditHandler {
                 request.Content = new StringContent(JsonConvert.SerializeObject(account), Encoding.UTF8, "application/json");
                 transactionData.TransactionRequest = JsonConvert.SerializeObject(account);
 
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
 
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
                 ResultMessage = string.Empty;
-                if (t.Result.IsSuccessStatusCode) {
+                if (response.Result.IsSuccessStatusCode) {
                     logger.Info("VECashCard Info Update Success: AccountId: " + transactionData.GetStoredValueVeCashCardNumber(isUSATCard));
                     transactionData.Status = CreditHandlerTransactionStatus.SUCCESS;
                     creditHandlerService.SaveToDB(transactionData);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("VECashCard Info Update Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VECashCard Info Update Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
 
                 } else {
-                    logger.Error(string.Format("VECashCard Info Update Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VECashCard Info Update Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
                 }
@@ -872,13 +872,13 @@ namespace Service.CreditHandler {
                     request = GetClientRequest(HttpMethod.Get, "/AccountHolders/search?searchString=" + EscapeQueryValue(transaction.StoredValueInfo.SearchEntry) + "&PIN=" + EscapeQueryValue(transaction.StoredValueInfo.PinNumber));
 
                 }
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
-                if (t.Result.IsSuccessStatusCode) {
-                    var account = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(t1.Result);
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
+                if (response.Result.IsSuccessStatusCode) {
+                    var account = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(data.Result);
                     if (isAddingNewCard) {
                         // The scanned barcode is kept in StoredValueInfo so that
                         // StoredValueAddNewCardToAccount attaches it. transaction.Barcode is then
@@ -923,20 +923,20 @@ namespace Service.CreditHandler {
                         creditHandlerService.SaveToDB(transaction);
                     }
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.Forbidden) {
+                else if (response.Result.StatusCode == HttpStatusCode.Forbidden) {
                     // The status code text is what the caller reads, for example "403".
-                    ResultMessage = ((int)t.Result.StatusCode).ToString();
+                    ResultMessage = ((int)response.Result.StatusCode).ToString();
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("VECashCard GetAccountInfo Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VECashCard GetAccountInfo Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
                 } else {
-                    ResultMessage = ((int)t.Result.StatusCode).ToString();
-                    logger.Error(string.Format("VECashCard GetAccountInfo Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    ResultMessage = ((int)response.Result.StatusCode).ToString();
+                    logger.Error(string.Format("VECashCard GetAccountInfo Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transaction.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transaction);
                 }
@@ -960,17 +960,17 @@ namespace Service.CreditHandler {
                 var request = GetClientRequest(HttpMethod.Post,
                                                "/AccountHolders/" + transactionData.StoredValueInfo.AccountHolderId + "/accounts?token=" + EscapeQueryValue(transactionData.StoredValueInfo.Barcode) + "&equipmentId=" + kioskName);
 
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
                 is400Error = false;
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
                 ResultMessage = string.Empty;
                 isNewCardAddedToAccount = false;
-                if (t.Result.IsSuccessStatusCode) {
+                if (response.Result.IsSuccessStatusCode) {
                     isNewCardAddedToAccount = true;
-                    var account = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(t1.Result);
+                    var account = JsonConvert.DeserializeObject<VECashAccountDetailsDto>(data.Result);
                     transactionData.StoredValueInfo = new AccountInfo() {
                         AccountHolderId = account.Id.ToString(),
 
@@ -987,19 +987,19 @@ namespace Service.CreditHandler {
                     transactionData.Status = CreditHandlerTransactionStatus.SUCCESS;
                     creditHandlerService.SaveToDB(transactionData);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.Forbidden) {
-                    ResultMessage = JObject.Parse(t1.Result)["detail"].ToString();
+                else if (response.Result.StatusCode == HttpStatusCode.Forbidden) {
+                    ResultMessage = JObject.Parse(data.Result)["detail"].ToString();
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("VeCashCard Adding New Card Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard Adding New Card Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
 
                 } else {
-                    logger.Error(string.Format("VeCashCard Adding New Card Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard Adding New Card Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
                 }
@@ -1019,21 +1019,21 @@ namespace Service.CreditHandler {
                 var request = GetClientRequest(HttpMethod.Get,
                                                "/AccountHolders/createReset?searchString=" + EscapeQueryValue(transactionData.StoredValueInfo.SearchEntry));
                 is400Error = false;
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
 
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transactionData.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
                 ResultMessage = string.Empty;
-                if (t.Result.IsSuccessStatusCode) {
+                if (response.Result.IsSuccessStatusCode) {
                     logger.Info("VECashCard Reset Pin- success. Search entry: " + transactionData.StoredValueInfo.SearchEntry);
                     transactionData.Status = CreditHandlerTransactionStatus.SUCCESS;
                     creditHandlerService.SaveToDB(transactionData);
                 }
-                else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                     is400Error = true;
-                    logger.Error(string.Format("VeCashCard Reset Pin- Error: ({0} {1})", t1.Result, (int)t.Result.StatusCode));
+                    logger.Error(string.Format("VeCashCard Reset Pin- Error: ({0} {1})", data.Result, (int)response.Result.StatusCode));
                     transactionData.Status = CreditHandlerTransactionStatus.FAILURE;
                     creditHandlerService.SaveToDB(transactionData);
                 }
@@ -1062,7 +1062,7 @@ namespace Service.CreditHandler {
 
                 // totalAmount is sent as Sale.GrandTotal. The id is TransactionId2, so a retry is
                 // the same sale as far as the request id goes.
-                PurchaseVECashDto account = new PurchaseVECashDto() {
+                PurchaseVECashDto purchase = new PurchaseVECashDto() {
                     id = Guid.Parse(transaction.TransactionId2),
                     accountToken = transaction.GetStoredValueVeCashCardNumber(isUSATCard),
                     equipmentId = configurationService.GetValue(SettingNames.NAME),
@@ -1071,18 +1071,18 @@ namespace Service.CreditHandler {
                     totalAmount = transaction.Sale.GrandTotal,
                     transactionDate = transaction.TransactionDate.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
                 };
-                request.Content = new StringContent(JsonConvert.SerializeObject(account), Encoding.UTF8, "application/json");
-                transaction.TransactionRequest = JsonConvert.SerializeObject(account);
+                request.Content = new StringContent(JsonConvert.SerializeObject(purchase), Encoding.UTF8, "application/json");
+                transaction.TransactionRequest = JsonConvert.SerializeObject(purchase);
                 
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
                 is400Error = false;
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
 
-                transaction.TransactionResult += string.Format("({0} {1}) {2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result);
-                if (t.Result.IsSuccessStatusCode) {
-                    var result = JsonConvert.DeserializeObject<PurchaseResponseVECASHDto>(t1.Result);
+                transaction.TransactionResult += string.Format("({0} {1}) {2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result);
+                if (response.Result.IsSuccessStatusCode) {
+                    var result = JsonConvert.DeserializeObject<PurchaseResponseVECASHDto>(data.Result);
                     transaction.TransactionId = result.id.ToString();
                     // The token that was charged is kept as the badge number.
                     transaction.BadgeNum = result.accountToken;
@@ -1102,7 +1102,7 @@ namespace Service.CreditHandler {
                 }
                 else {
                     
-                    logger.Error("StoredVECASHCardPurchase Error: " + t1.Result);
+                    logger.Error("StoredVECASHCardPurchase Error: " + data.Result);
                     // The checks read the whole accumulated TransactionResult, so text from
                     // earlier steps can also match. The first matching phrase wins.
                     if (transaction.TransactionResult.Contains("Insufficient funds")) {
@@ -1117,9 +1117,9 @@ namespace Service.CreditHandler {
                         // retried through ApprovedTermsOfService.
                         GetTermsOfService(transaction);
                     }
-                    else if (t.Result.StatusCode == HttpStatusCode.BadRequest || t.Result.StatusCode == HttpStatusCode.Unauthorized) {
+                    else if (response.Result.StatusCode == HttpStatusCode.BadRequest || response.Result.StatusCode == HttpStatusCode.Unauthorized) {
                         is400Error = true;
-                        logger.Error(string.Format("VeCashCard Reset Pin- Error: ({0} {1})", t.Result, (int)t.Result.StatusCode));
+                        logger.Error(string.Format("VeCashCard Reset Pin- Error: ({0} {1})", response.Result, (int)response.Result.StatusCode));
                     }
 
                     // Tells the caller that a declined card was USAT-routed so it can try another
@@ -1145,16 +1145,16 @@ namespace Service.CreditHandler {
         private void GetTermsOfService(TransactionData transaction) {
             try {
                 var request = GetClientRequest(HttpMethod.Get, $"/Terms/Equipment/{kioskName}");
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
 
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
-                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)t.Result.StatusCode, t.Result.ReasonPhrase, t1.Result.Length);
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
+                transaction.TransactionResult += string.Format("({0} {1}) Length:{2}", (int)response.Result.StatusCode, response.Result.ReasonPhrase, data.Result.Length);
 
 
-                if (t.Result.IsSuccessStatusCode) {
-                    TermsDTO terms = JsonConvert.DeserializeObject<TermsDTO>(t1.Result);
+                if (response.Result.IsSuccessStatusCode) {
+                    TermsDTO terms = JsonConvert.DeserializeObject<TermsDTO>(data.Result);
                     if (transaction.StoredValueInfo == null) {
                         transaction.StoredValueInfo = new AccountInfo();
                     }
@@ -1188,17 +1188,17 @@ namespace Service.CreditHandler {
                 request.Content = new StringContent(JsonConvert.SerializeObject(account), Encoding.UTF8, "application/json");
                 transaction.TransactionRequest = JsonConvert.SerializeObject(account);
 
-                var t = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
-                t.Wait();
+                var response = client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
+                response.Wait();
 
-                var t1 = t.Result.Content.ReadAsStringAsync();
-                t1.Wait();
+                var data = response.Result.Content.ReadAsStringAsync();
+                data.Wait();
                 // Replaces, rather than appends to, the result. A purchase retried next then does
                 // not match the earlier "Terms of Service" text.
-                transaction.TransactionResult = string.Format("({0} {1})", (int)t.Result.StatusCode, t.Result.ReasonPhrase);
+                transaction.TransactionResult = string.Format("({0} {1})", (int)response.Result.StatusCode, response.Result.ReasonPhrase);
 
 
-                if (t.Result.IsSuccessStatusCode) {
+                if (response.Result.IsSuccessStatusCode) {
                     if (transaction.TransactionType == TransactionType.Account) {
                         // The status is set but not saved here, so the caller must persist it.
                         transaction.StoredValueInfo.TermsDTO = new TermsDTO[0];
