@@ -29,7 +29,6 @@ namespace CreditHandler.Commands.Adaria
 
             // The quantity's decimal digits are read as hex so the terminal receives BCD, e.g. 12
             // items becomes 0x12. Above 99 the value no longer fits one BCD byte.
-            int.Parse(quantity.ToString(), System.Globalization.NumberStyles.HexNumber);
 
             // Items
             byte[] itemByteArr = { (byte)int.Parse(quantity.ToString(), System.Globalization.NumberStyles.HexNumber) };
